@@ -406,4 +406,17 @@ namespace BlastingFaxService
         }
     }
 
+    /// <summary>
+    /// State of one asynchronous request: the request, its response and stream, the read buffer
+    /// and the text read so far.
+    /// </summary>
+    public class RequestState
+    {
+        public System.Net.HttpWebRequest request;
+        public System.Net.HttpWebResponse response;
+        public System.IO.Stream streamResponse;
+        public byte[] BufferRead = new byte[1024];
+        public System.Text.StringBuilder requestData = new System.Text.StringBuilder();
+    }
+
 }

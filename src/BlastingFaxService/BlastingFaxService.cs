@@ -1,3 +1,5 @@
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace BlastingFaxService
 {
     #region Using directives
@@ -37,6 +39,11 @@ namespace BlastingFaxService
         public BlastingFaxService()
         {
             InitializeComponent();
+        }
+
+        public static void Main()
+        {
+            Run(new BlastingFaxService());
         }
 
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -243,7 +250,7 @@ namespace BlastingFaxService
             var ext = Path.GetExtension(coverpagefile).ToLower();
             if (faxfile != null && faxfile.Length > 0 && File.Exists(faxfile))
             {
-                _numpages = FaxUtilities.AppContext.DocPageCounts(faxfile);
+                _numpages = FaxUtilities.AppContext.GetPageCount(faxfile);
             }
 
             // A random name in the temp folder keeps concurrent conversions from overwriting each

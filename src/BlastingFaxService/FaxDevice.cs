@@ -6,8 +6,6 @@ namespace BlastingFaxService
     using System.Data.SqlClient;
     using Aspose.Words;
     using Aspose.Words.Saving;
-    using Aspose.Words.Rendering;
-    using DTI.FaxManJr;
     using log4net;
     using System.ServiceProcess;
     using System.Configuration.Install;

@@ -2,7 +2,6 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
-using DTI.FaxManJr;
 
 namespace BlastingFaxService
 {

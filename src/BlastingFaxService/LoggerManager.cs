@@ -60,9 +60,10 @@ namespace BlastingFaxService
 		}
 		public void RemoveLogger()
 		{
-			// Removes the appender by the logger's name; the appender itself is given no name, so
-			// this lookup relies on that.
+			// Removes the appender by the logger's name, which AddNamedLogger gives it, and closes
+			// its file.
 			logger.RemoveAppender(loggerName);
+			roller.Close();
 			roller = null;
 		}
 
@@ -76,6 +77,7 @@ namespace BlastingFaxService
 			pl.ConversionPattern = DefaultPattern;
 			pl.ActivateOptions();
 			roller = new RollingFileAppender();
+			roller.Name = name;
 			roller.Layout = pl;
 			// The trailing dash separates the logger name from the date suffix appended on roll.
 			roller.File = Path.Combine(logpath, name + "-");

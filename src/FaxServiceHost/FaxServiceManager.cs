@@ -102,7 +102,7 @@ namespace FaxServiceHost {
             settings.SettingRemoveCoverpageOnlyFile = false;
 			// The loopback URL is set before the config file is read, so the client has a URL even
 			// if the file is missing or cannot be parsed.
-			ServerClient.SetServerUrl("http://127.0.0.1:" + settings.SettingWebPort);
+			ServerClient.ServerUrl = "http://127.0.0.1:" + settings.SettingWebPort;
 
             try {
                 string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BlastingFaxService.exe.config");
@@ -150,7 +150,7 @@ namespace FaxServiceHost {
 					}
 					// The URL is set again because ServerPort may have changed the port from the
 					// 7070 default.
-					ServerClient.SetServerUrl("http://127.0.0.1:" + settings.SettingWebPort);
+					ServerClient.ServerUrl = "http://127.0.0.1:" + settings.SettingWebPort;
 					global::BlastingFaxService.BlastingFaxService.ReadCache();
 				}
 			} catch (Exception) {
@@ -162,8 +162,8 @@ namespace FaxServiceHost {
         private void ResetConnection() {
             connectStep = 0;
             retryCount = 1;
-            ServerClient.SetSessionId(null);
-            ServerClient.SetSessionToken(null);
+            ServerClient.SessionCookies = null;
+            ServerClient.SessionCookieContainer = null;
         }
 
         private void StartConnectTimer() {
@@ -204,7 +204,7 @@ namespace FaxServiceHost {
                     }
                     // Waits while the monitor client's last response is flagged canceled, then
                     // lets the thread abort below.
-                    while (monitorClient != null && monitorClient.GetResponse().IsCanceld) {
+                    while (monitorClient != null && monitorClient.Response.IsCanceld) {
                         Thread.Sleep(10);
                     }
 
@@ -259,6 +259,7 @@ namespace FaxServiceHost {
                     // shutdown.
                     if (dev.ExitStep == default(FaxDeviceEx.ExistSteps) || dev.ExitStep == FaxDeviceEx.ExistSteps.Sending) {
                         dev.ExitStep = FaxDeviceEx.ExistSteps.Stopping;
+                        isAllExist = false;
                     } else {
                         if (dev.ExitStep == FaxDeviceEx.ExistSteps.RemovedAble) {
                             dev.DisposeObjects();
@@ -335,7 +336,7 @@ namespace FaxServiceHost {
             }
             bool success = false;
 			try {
-				success = ServerClient.SendCommand(command, data, timeout, ref response, retryCount);
+				success = ServerClient.ExecuteHttpCommandXml(command, data, timeout, ref response, retryCount);
 			} catch (Exception ex) {
 				Log.Error(String.Format("TimerCommand {0}: {1}", command, ex.Message));
 			}
@@ -368,7 +369,7 @@ namespace FaxServiceHost {
 			}
 
 			// Any failure, whether an exception, a send that returns false or a status other than
-			// 200, raises the retry count that is passed to SendCommand.
+			// 200, raises the retry count that is passed to ExecuteHttpCommandXml.
 			retryCount ++;
 			// After 10 failed attempts the back-off ends and the sequence restarts from login at
 			// the 300 ms base interval.
@@ -412,9 +413,9 @@ namespace FaxServiceHost {
 				Thread.Sleep(30000);
 				Log.Debug("Run schedule task now");
 				try {
-					scheduleClient.Execute(command, "", 5 * 60 * 1000);
-					if (scheduleClient.GetResponse() != null) {
-						if ("200" == scheduleClient.GetResponse().StatusCode) {
+					scheduleClient.AsyncExecuteHttpCommandXml(command, "", 5 * 60 * 1000);
+					if (scheduleClient.Response != null) {
+						if ("200" == scheduleClient.Response.StatusCode) {
 							Log.Debug("Run schedule task result: OK");
 						}
 					}
@@ -472,21 +473,21 @@ namespace FaxServiceHost {
                 if (GetConnected()) {
                     Log.Info("Monitor changes to server and fax device settings");
                     try {
-						monitorClient.Execute(command, "", 5 * 60 * 1000);
+						monitorClient.AsyncExecuteHttpCommandXml(command, "", 5 * 60 * 1000);
 					} catch {
                     }
 
-                    if (monitorClient.GetResponse() != null) {
-						if ("200" == monitorClient.GetResponse().StatusCode) {
+                    if (monitorClient.Response != null) {
+						if ("200" == monitorClient.Response.StatusCode) {
                             // A response that arrives during shutdown is dropped instead of being
                             // applied to devices that are being terminated.
                             if (isStopping) {
                                 break;
                             }
-                            MonitorApplyServerSettings(monitorClient.GetResponse().Content);
+                            MonitorApplyServerSettings(monitorClient.Response.Content);
                         }
-						else if (false == string.IsNullOrEmpty(monitorClient.GetResponse().StatusCode)) {
-							Log.Info(monitorClient.GetResponse().Message + "(" + monitorClient.GetResponse().StatusCode + ").");
+						else if (false == string.IsNullOrEmpty(monitorClient.Response.StatusCode)) {
+							Log.Info(monitorClient.Response.Message + "(" + monitorClient.Response.StatusCode + ").");
                         }
                     }
                 }

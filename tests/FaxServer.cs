@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using BlastingFaxClient;
+using FaxServiceHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BlastingFaxService.Tests
+{
+    /// <summary>
+    /// The fax server replacement (stubs/FaxServer) on a free port, serving a copy of the sample data
+    /// with a data path of its own; the lines it prints are kept.
+    /// </summary>
+    internal sealed class FaxServer : IDisposable
+    {
+        private readonly Process process;
+        private readonly List<string> lines = new List<string>();
+
+        public FaxServer(Func<string, string> editData = null)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
+            }
+            string folder = Path.Combine(Path.GetTempPath(), "faxtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Path.Combine(root, "stubs", "FaxServer", "sample")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            DataFile = Path.Combine(folder, "data.json");
+            DataPath = Path.Combine(folder, "data");
+            if (editData != null)
+            {
+                File.WriteAllText(DataFile, editData(File.ReadAllText(DataFile)));
+            }
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string script = Path.Combine(root, "stubs", "FaxServer", "fax_server.py");
+            process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1} --datapath \"{2}\" \"{3}\"", script, Port, DataPath, DataFile))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
+            Assert.True(WaitFor("fax server replacement on"), "the fax server replacement did not start");
+            ServerClient.ServerUrl = "http://127.0.0.1:" + Port;
+            ServerClient.SessionCookies = null;
+            ServerClient.SessionCookieContainer = null;
+            Outbox = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Outbox");
+            if (Directory.Exists(Outbox))
+            {
+                Directory.Delete(Outbox, true);
+            }
+        }
+
+        public int Port { get; private set; }
+        public string DataFile { get; private set; }
+        public string DataPath { get; private set; }
+        public string Outbox { get; private set; }
+
+        public string[] Lines
+        {
+            get { lock (lines) return lines.ToArray(); }
+        }
+
+        public bool WaitFor(string line, int seconds = 20)
+        {
+            return Wait(() => Lines.Any(l => l.StartsWith(line)), seconds);
+        }
+
+        public static bool Wait(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public void EditData(string from, string to)
+        {
+            File.WriteAllText(DataFile, File.ReadAllText(DataFile).Replace(from, to));
+        }
+
+        public static ResponseData Login()
+        {
+            ResponseData response = null;
+            ServerClient.ExecuteHttpCommandXml(ServerClient.ServerCommand.Login, "userid=blastingserver&pwd=PASSWORD_PLACEHOLDER", 8000, ref response);
+            return response;
+        }
+
+        /// <summary>
+        /// Starts the service's manager as the service does, with a config file in the program
+        /// folder that points it at this server.
+        /// </summary>
+        public FaxServiceManager StartService()
+        {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BlastingFaxService.exe.config"), string.Format(
+                "<configuration><FaxSerivceSettings><LoadSettings><add key=\"ServerPort\" value=\"{0}\" /><add key=\"FaxingLog\" value=\"1\" /></LoadSettings></FaxSerivceSettings></configuration>", Port));
+            return new FaxServiceManager();
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            process.Dispose();
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System.Text;
+using System.Threading;
+using BlastingFaxClient;
+using Xunit;
+
+namespace BlastingFaxService.Tests
+{
+    public class ServerClientTests
+    {
+        [Fact]
+        public void SynchronousCallReadsTheAnswerAndKeepsTheSessionCookie()
+        {
+            using (new FaxServer())
+            {
+                ResponseData response = null;
+                Assert.True(ServerClient.ExecuteHttpCommandXml(ServerClient.ServerCommand.GetFaxModems, "", 8000, ref response));
+                Assert.Equal("401", response.StatusCode);
+                Assert.Equal("Not logged in", response.Message);
+
+                Assert.Equal("200", FaxServer.Login().StatusCode);
+                Assert.True(ServerClient.ExecuteHttpCommandXml(ServerClient.ServerCommand.GetFaxModems, "", 8000, ref response));
+                Assert.Equal("200", response.StatusCode);
+                Assert.Contains("<port>FOIP03.001</port>", Encoding.UTF8.GetString(response.Content));
+            }
+        }
+
+        [Fact]
+        public void AsynchronousCallReadsTheAnswerInTheSession()
+        {
+            using (FaxServer server = new FaxServer())
+            {
+                FaxServer.Login();
+                server.EditData("Pat Sender", "Pat & Co <Sender>");
+                ServerClient client = new ServerClient();
+                client.AsyncExecuteHttpCommandXml(ServerClient.ServerCommand.MonitorChanged, "", 20000);
+                Assert.Equal("200", client.Response.StatusCode);
+                Assert.Equal("OK", client.Response.Message);
+                Assert.Contains("<senderfullname>Pat &amp; Co &lt;Sender&gt;</senderfullname>", Encoding.UTF8.GetString(client.Response.Content));
+            }
+        }
+
+        [Fact]
+        public void AsynchronousCallTimesOutAndIsCancelled()
+        {
+            using (new FaxServer())
+            {
+                FaxServer.Login();
+                ServerClient client = new ServerClient();
+                client.AsyncExecuteHttpCommandXml(ServerClient.ServerCommand.MonitorChanged, "", 1000);
+                Assert.True(client.Response.IsCanceld);
+                Assert.Equal("708", client.Response.StatusCode);
+
+                new Thread(() => { Thread.Sleep(500); client.Cancel(); }).Start();
+                client.AsyncExecuteHttpCommandXml(ServerClient.ServerCommand.MonitorChanged, "", 20000);
+                Assert.Equal("707", client.Response.StatusCode);
+                Assert.Equal("User abort", client.Response.Message);
+            }
+        }
+    }
+}
