@@ -52,7 +52,9 @@ namespace BlastingFaxService.Tests
 
                 new Thread(() => { Thread.Sleep(500); client.Cancel(); }).Start();
                 client.AsyncExecuteHttpCommandXml(ServerClient.ServerCommand.MonitorChanged, "", 20000);
-                Assert.Equal("707", client.Response.StatusCode);
+                // Cancel marks the answer once the abort has returned, which may be after the call did.
+                Assert.True(FaxServer.Wait(() => client.Response.StatusCode == "707", 5));
+                Assert.False(client.Response.IsCanceld);
                 Assert.Equal("User abort", client.Response.Message);
             }
         }
