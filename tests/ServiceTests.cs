@@ -117,18 +117,21 @@ namespace BlastingFaxService.Tests
         }
 
         [Fact]
-        public void ScheduledModemWaitsOutsideItsHoursWhileAJobWithoutItsDocumentFails()
+        public void ScheduledLinesTakeJobsOnlyInTheirHoursAndAJobWithoutItsDocumentFails()
         {
             long now = FaxUtilities.AppContext.GetSecondsSinceMidnight(DateTime.Now);
             using (FaxServer server = new FaxServer(data => data
                 .Replace("\"scheduled\": \"false\", \"starttime\": \"0\", \"endtime\": \"86399\", \"mtype\": \"0\"",
                     string.Format("\"scheduled\": \"true\", \"starttime\": \"{0}\", \"endtime\": \"{1}\", \"mtype\": \"0\"", now + 3600, now + 7200))
+                .Replace("\"scheduled\": \"false\", \"starttime\": \"0\", \"endtime\": \"86399\", \"mtype\": \"1\"",
+                    string.Format("\"scheduled\": \"true\", \"starttime\": \"{0}\", \"endtime\": \"{1}\", \"mtype\": \"1\"", now - 3600, now + 3600))
                 .Replace("foip-document.tif", "missing.tif")))
             {
                 FaxServiceManager manager = server.StartService();
                 try
                 {
                     Assert.True(server.WaitFor("faxcompleted modemid=2 projectid=1 faxid=1002 errorcode=19 errortext=Invalid Fax File"));
+                    Assert.True(((ComFaxDevice)FaxServer.Field<Dictionary<string, object>>(manager, "comDevices")["COM1"]).Scheduled);
                     Assert.DoesNotContain(server.Lines, l => l.StartsWith("getfaxjob modemid=1"));
                 }
                 finally

@@ -23,6 +23,13 @@ lock = threading.Lock()
 sessions = {}       # session id -> the Settings block that the session saw last
 handed_out = set()  # fax ids of the jobs handed out
 released = set()    # fax ids of the scheduled jobs that runschedule released
+print_lock = threading.Lock()
+
+
+def say(line):
+    """Prints one line whole, whichever request thread prints beside it."""
+    with print_lock:
+        print(line, flush=True)
 
 
 def load():
@@ -92,12 +99,12 @@ class Handler(BaseHTTPRequestHandler):
         if command == "login":
             login = data["login"]
             if query.get("userid") != login["userid"] or query.get("pwd") != login["pwd"]:
-                print("login refused for %s" % query.get("userid"), flush=True)
+                say("login refused for %s" % query.get("userid"))
                 return self.answer(401, "Login failed")
             token = uuid.uuid4().hex
             with lock:
                 sessions[token] = settings_xml(data)
-            print("login %s" % query.get("userid"), flush=True)
+            say("login %s" % query.get("userid"))
             return self.answer(200, "OK", cookie=token)
         token = self.session()
         if token is None:
@@ -109,7 +116,7 @@ class Handler(BaseHTTPRequestHandler):
         if command == "getfaxmodems":
             with lock:
                 sessions[token] = settings_xml(data)
-            print("getfaxmodems", flush=True)
+            say("getfaxmodems")
             return self.answer(200, "OK", "<BlastingFax>%s<FoIPs>%s</FoIPs><FaxDevices>%s</FaxDevices></BlastingFax>" % (
                 settings_xml(data), table(data.get("foips", [])), table(data.get("faxdevices", []))))
         if command == "monitorchanged":
@@ -119,7 +126,7 @@ class Handler(BaseHTTPRequestHandler):
                 with lock:
                     if sessions.get(token, current) != current:
                         sessions[token] = current
-                        print("monitorchanged: settings changed", flush=True)
+                        say("monitorchanged: settings changed")
                         return self.answer(200, "OK", "<BlastingFax>%s</BlastingFax>" % current)
                 time.sleep(0.5)
             return self.answer(304, "No change")
@@ -129,19 +136,19 @@ class Handler(BaseHTTPRequestHandler):
                 for job in data.get("jobs", []):
                     if job.get("schedule") and datetime.datetime.strptime(job["schedule"], "%Y-%m-%d %H:%M:%S") <= now:
                         released.add(job["faxid"])
-            print("runschedule", flush=True)
+            say("runschedule")
             return self.answer(200, "OK")
         if command == "getfaxjob":
             with lock:
                 for job in data.get("jobs", []):
                     if job["faxid"] not in handed_out and is_released(job) and job.get("modemid", "") in ("", query.get("modemid")):
                         handed_out.add(job["faxid"])
-                        print("getfaxjob modemid=%s: fax %s" % (query.get("modemid"), job["faxid"]), flush=True)
+                        say("getfaxjob modemid=%s: fax %s" % (query.get("modemid"), job["faxid"]))
                         fields = {k: job.get(k, "") for k in ("projectid", "faxid", "phone", "faxfile", "coverfile")}
                         return self.answer(200, "OK", "<BlastingFax><FaxJob>%s</FaxJob></BlastingFax>" % elements(fields))
             return self.answer(404, "No fax job")
         if command in ("faxstatuschanged", "faxcompleted", "removefrommodemstatus"):
-            print(command + " " + " ".join("%s=%s" % item for item in query.items()), flush=True)
+            say(command + " " + " ".join("%s=%s" % item for item in query.items()))
             return self.answer(200, "OK")
         return self.answer(400, "Unknown command")
 
@@ -155,5 +162,5 @@ if __name__ == "__main__":
     copy_documents(load())
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.daemon_threads = True
-    print("fax server replacement on http://127.0.0.1:%d" % args.port, flush=True)
+    say("fax server replacement on http://127.0.0.1:%d" % args.port)
     server.serve_forever()
