@@ -95,9 +95,14 @@ namespace BlastingFaxService.Tests
             return true;
         }
 
+        /// <summary>
+        /// Edits the data file in one step (a new file moved over it), so the server never reads
+        /// it half written.
+        /// </summary>
         public void EditData(string from, string to)
         {
-            File.WriteAllText(DataFile, File.ReadAllText(DataFile).Replace(from, to));
+            File.WriteAllText(DataFile + ".new", File.ReadAllText(DataFile).Replace(from, to));
+            File.Replace(DataFile + ".new", DataFile, null);
         }
 
         public static ResponseData Login()
@@ -123,6 +128,10 @@ namespace BlastingFaxService.Tests
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
+        /// <summary>
+        /// Ends the server, and waits for its exit and the end of its output before the pipes are
+        /// closed: a read still to come on a closed pipe would read whatever file reuses its number.
+        /// </summary>
         public void Dispose()
         {
             try
@@ -132,6 +141,7 @@ namespace BlastingFaxService.Tests
             catch (InvalidOperationException)
             {
             }
+            process.WaitForExit();
             process.Dispose();
         }
     }

@@ -21,23 +21,30 @@ namespace BlastingFaxService.Tests
             using (FaxServer server = new FaxServer())
             {
                 FaxServiceManager manager = server.StartService();
-                Assert.Equal("http://127.0.0.1:" + server.Port, ServerClient.ServerUrl);
-                Assert.True(server.WaitFor("faxcompleted modemid=1 projectid=1 faxid=1001 errorcode=0 errortext=Send success"));
-                Assert.True(server.WaitFor("faxcompleted modemid=2 projectid=1 faxid=1002 errorcode=0 errortext=Send success"));
-                Assert.True(FaxServer.Wait(() => FaxServer.Field<bool>(manager, "isMonitorRunning")));
-                List<string> lines = server.Lines.ToList();
-                Assert.True(lines.IndexOf("login blastingserver") < lines.IndexOf("getfaxmodems"));
-                Assert.Contains("faxstatuschanged modemid=1 projectid=1 faxid=1001 status=5 statustext=Dialing", lines);
+                ComFaxDevice com;
+                FoIPFaxDevice foip;
+                try
+                {
+                    Assert.Equal("http://127.0.0.1:" + server.Port, ServerClient.ServerUrl);
+                    Assert.True(server.WaitFor("faxcompleted modemid=1 projectid=1 faxid=1001 errorcode=0 errortext=Send success"));
+                    Assert.True(server.WaitFor("faxcompleted modemid=2 projectid=1 faxid=1002 errorcode=0 errortext=Send success"));
+                    Assert.True(FaxServer.Wait(() => FaxServer.Field<bool>(manager, "isMonitorRunning")));
+                    List<string> lines = server.Lines.ToList();
+                    Assert.True(lines.IndexOf("login blastingserver") < lines.IndexOf("getfaxmodems"));
+                    Assert.Contains("faxstatuschanged modemid=1 projectid=1 faxid=1001 status=5 statustext=Dialing", lines);
 
-                ComFaxDevice com = (ComFaxDevice)FaxServer.Field<Dictionary<string, object>>(manager, "comDevices")["COM1"];
-                FoIPFaxDevice foip = (FoIPFaxDevice)FaxServer.Field<Dictionary<string, object>>(manager, "foipDevices")["FOIP03.001"];
-                Assert.True(com.EnableLog);
-                Assert.Equal(Path.Combine(server.DataPath, "Logs"), com.LogPath);
-                Assert.Single(Directory.GetFiles(Path.Combine(server.Outbox, "COM1"), "5551001-*.tif"));
-                Assert.Single(Directory.GetFiles(Path.Combine(server.Outbox, "FOIP03.001"), "035551002-*.tif"));
-                Assert.Contains("Fax 1001: Send success (0)", File.ReadAllText(Directory.GetFiles(com.LogPath, "COM1-*.log").Single()));
-
-                manager.Dispose();
+                    com = (ComFaxDevice)FaxServer.Field<Dictionary<string, object>>(manager, "comDevices")["COM1"];
+                    foip = (FoIPFaxDevice)FaxServer.Field<Dictionary<string, object>>(manager, "foipDevices")["FOIP03.001"];
+                    Assert.True(com.EnableLog);
+                    Assert.Equal(Path.Combine(server.DataPath, "Logs"), com.LogPath);
+                    Assert.Single(Directory.GetFiles(Path.Combine(server.Outbox, "COM1"), "5551001-*.tif"));
+                    Assert.Single(Directory.GetFiles(Path.Combine(server.Outbox, "FOIP03.001"), "035551002-*.tif"));
+                    Assert.Contains("Fax 1001: Send success (0)", File.ReadAllText(Directory.GetFiles(com.LogPath, "COM1-*.log").Single()));
+                }
+                finally
+                {
+                    manager.Dispose();
+                }
                 Assert.Contains("removefrommodemstatus modemid=1", server.Lines);
                 Assert.Contains("removefrommodemstatus modemid=2", server.Lines);
                 Assert.Equal(FaxDeviceEx.ExistSteps.RemovedAble, com.ExitStep);
