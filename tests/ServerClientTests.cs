@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BlastingFaxClient;
 using Xunit;
 
@@ -57,6 +60,28 @@ namespace BlastingFaxService.Tests
                 Assert.False(client.Response.IsCanceld);
                 Assert.Equal("User abort", client.Response.Message);
             }
+        }
+
+        [Fact]
+        public void AsynchronousCallEndsWhenTheAnswerIsNotXml()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            ServerClient.ServerUrl = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            Task.Run(() =>
+            {
+                using (TcpClient connection = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = connection.GetStream();
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: 43\r\nConnection: close\r\n\r\n<BlastingFax Version=\"1.0\"><Code>200</Code>");
+                    stream.Write(answer, 0, answer.Length);
+                }
+            });
+            ServerClient client = new ServerClient();
+            client.AsyncExecuteHttpCommandXml(ServerClient.ServerCommand.RunSchedule, "", 5000);
+            listener.Stop();
+            Assert.Equal("", client.Response.StatusCode);
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using BlastingFaxClient;
 using ComDevices;
 using FaxServiceHost;
@@ -59,7 +61,8 @@ namespace BlastingFaxService.Tests
             MemoryAppender memory = new MemoryAppender();
             Logger serviceLogger = (Logger)LogManager.GetLogger("FaxServiceLog").Logger;
             serviceLogger.AddAppender(memory);
-            using (FaxServer server = new FaxServer(data => data.Replace("\"SipStun\": \"\"", "\"SipStun\": \"stun.local\"")))
+            int sipPort = FreePort();
+            using (FaxServer server = new FaxServer(data => data.Replace("\"SipStun\": \"\"", "\"SipStun\": \"stun.local\"").Replace("\"SipPort\": \"5067\"", "\"SipPort\": \"" + sipPort + "\"")))
             {
                 FaxServiceManager manager = server.StartService();
                 try
@@ -67,7 +70,7 @@ namespace BlastingFaxService.Tests
                     Assert.True(FaxServer.Wait(() => FaxServer.Field<string>(manager, "foipArguments") != ""));
                     string arguments = FaxServer.Field<string>(manager, "foipArguments");
                     Assert.Contains("--sip-register \"faxuser@localhost,sip-secret,555 0101,,faxuser\" --route \"modem:03.*=sip:<dn!2>@localhost:5060;OPAL-Calling-Party-Name=Blasting Fax;OPAL-T38-UDPTL-Redundancy=2:0,9:0,32767:1\" ", arguments);
-                    Assert.EndsWith(" --stun \"stun.local\"  -p \"npc.foip03.001\" --sip-listen \"udp$*:5067\"", arguments);
+                    Assert.EndsWith(" --stun \"stun.local\"  -p \"npc.foip03.001\" --sip-listen \"udp$*:" + sipPort + "\"", arguments);
                     string logged = memory.GetEvents().Select(e => e.RenderedMessage).Single(m => m.Contains("--sip-register"));
                     Assert.Contains("faxuser@localhost,******,555 0101", logged);
                     Assert.DoesNotContain("sip-secret", logged);
@@ -79,7 +82,65 @@ namespace BlastingFaxService.Tests
                     manager.Dispose();
                     serviceLogger.RemoveAppender(memory);
                 }
+                // The gateway ends with the service: the port it held is free again.
+                Assert.True(FaxServer.Wait(() => FreePort(sipPort) == sipPort, 5));
             }
+        }
+
+        private static int FreePort(int port = 0)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                listener.Start();
+                return ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+            catch (SocketException)
+            {
+                return 0;
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void SettingsLoadThatFailsIsRetriedWithTheDevicesOfTheFailedLoadStopped()
+        {
+            string duplicate = ", {\"modemid\": \"3\", \"port\": \"FOIP03.001\", \"send\": \"false\"}";
+            using (FaxServer server = new FaxServer(data => data.Replace("\"mtype\": \"1\", \"extid\": \"3\"}", "\"mtype\": \"1\", \"extid\": \"3\"}" + duplicate).Replace("\"foips\": [", "\"unused\": [")))
+            {
+                FaxServiceManager manager = server.StartService();
+                try
+                {
+                    Assert.True(FaxServer.Wait(() => server.Lines.Count(l => l == "getfaxmodems") >= 2));
+                    server.EditData(duplicate, "");
+                    Assert.True(FaxServer.Wait(() => FaxServer.Field<bool>(manager, "isMonitorRunning")));
+                    Assert.Contains("removefrommodemstatus modemid=1", server.Lines);
+                }
+                finally
+                {
+                    manager.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void DeviceLogSwitchedOffTwiceWritesAgainOnceSwitchedOn()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            LoggerManager loggerManager = new LoggerManager();
+            ILog log = loggerManager.AddNamedLogger(folder, "COM9");
+            loggerManager.EnableLog = false;
+            loggerManager.EnableLog = false;
+            log.Info("dropped");
+            loggerManager.EnableLog = true;
+            log.Info("written");
+            loggerManager.RemoveLogger();
+            string text = File.ReadAllText(Directory.GetFiles(folder, "COM9-*.log").Single());
+            Assert.Contains("written", text);
+            Assert.DoesNotContain("dropped", text);
         }
 
         [Fact]

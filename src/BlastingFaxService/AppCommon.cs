@@ -407,8 +407,8 @@ namespace BlastingFaxService
     }
 
     /// <summary>
-    /// State of one asynchronous request: the request, its response and stream, the read buffer
-    /// and the text read so far.
+    /// State of one asynchronous request: the request, its response and stream, the read buffer,
+    /// the decoder of the response's character set and the text read so far.
     /// </summary>
     public class RequestState
     {
@@ -416,6 +416,7 @@ namespace BlastingFaxService
         public System.Net.HttpWebResponse response;
         public System.IO.Stream streamResponse;
         public byte[] BufferRead = new byte[1024];
+        public System.Text.Decoder decoder;
         public System.Text.StringBuilder requestData = new System.Text.StringBuilder();
     }
 

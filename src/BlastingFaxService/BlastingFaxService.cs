@@ -281,6 +281,11 @@ namespace BlastingFaxService
             {
                 errMessage = "Coverpage Conversion failed: " + errMessage;
             }
+            // The rendered cover page is in the output file now, or not needed.
+            if (File.Exists(tempfile))
+            {
+                File.Delete(tempfile);
+            }
             return errMessage;
         }
 
@@ -292,9 +297,9 @@ namespace BlastingFaxService
             Bitmap monochroma = new Bitmap(tmp.Width, tmp.Height, PixelFormat.Format1bppIndexed);
             BitmapData bmMonoData = monochroma.LockBits(new Rectangle(0, 0, monochroma.Width, monochroma.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, PixelFormat.Format1bppIndexed);
             monochroma.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
-            for (int y = 0; y < tmp.Height - 1; y++)
+            for (int y = 0; y < tmp.Height; y++)
             {
-                for (int x = 0; x < tmp.Width - 1; x++)
+                for (int x = 0; x < tmp.Width; x++)
                 {
                     int i = y * bmTmpData.Stride + x * 4;
                     // The source is read as 4 bytes per pixel in BGR order, so this assumes a
@@ -498,6 +503,8 @@ namespace BlastingFaxService
                         g.DrawImage(img, 0, 0, scaledImage.Width, scaledImage.Height);
                         g.Dispose();
                     }
+                    img.Dispose();
+                    ms.Dispose();
                     if (x == 0)
                     {
                         // The page is reduced to 1 bit per pixel before saving, because CCITT

@@ -33,9 +33,13 @@ namespace BlastingFaxService
 				enableLog = value;
 				if (!enableLog)
 				{
-					// Remember the current level so switching logging back on restores it;
-					// requires AddNamedLogger to have run first, since logger is set only there.
-					oldLevel = logger.Level;
+					// Remember the current level so switching logging back on restores it; a
+					// logger already switched off keeps the level it had before. Requires
+					// AddNamedLogger to have run first, since logger is set only there.
+					if (logger.Level != Level.Off)
+					{
+						oldLevel = logger.Level;
+					}
 					logger.Level = Level.Off;
 				}
 				else logger.Level = oldLevel;

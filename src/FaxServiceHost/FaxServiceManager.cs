@@ -194,18 +194,23 @@ namespace FaxServiceHost {
                 try {
                     if (connectTimer != null) {
                         connectTimer.Stop();
+                        connectTimer.Dispose();
                     }
                     // The flag is set before the clients are cancelled, so the worker loops see it
                     // when their pending call returns and leave instead of issuing a new request.
                     isStopping = true;
 
-                    if (monitorClient != null) {
-                        monitorClient.Cancel();
+                    // The client is read once per check, as the monitor thread clears the field when
+                    // it leaves.
+                    ServerClient client = monitorClient;
+                    if (client != null) {
+                        client.Cancel();
                     }
                     // Waits while the monitor client's last response is flagged canceled, then
                     // lets the thread abort below.
-                    while (monitorClient != null && monitorClient.Response.IsCanceld) {
+                    while (client != null && client.Response != null && client.Response.IsCanceld) {
                         Thread.Sleep(10);
+                        client = monitorClient;
                     }
 
                     Log.Debug("Terminate monitor thread.");
@@ -217,6 +222,14 @@ namespace FaxServiceHost {
                     }
                     if (foipMonitorThread != null) {
                         foipMonitorThread.Abort();
+                    }
+                    // The gateway is ended with the service.
+                    if (foipProcess != null) {
+                        try {
+                            foipProcess.Kill();
+                        } catch {
+                        }
+                        foipProcess.Dispose();
                     }
 
                     if (scheduleClient != null) {
@@ -600,9 +613,11 @@ namespace FaxServiceHost {
 		private bool ApplyFaxDevices(XmlNodeList nodes, ServerSettings sender) {
 			Log.Debug("AppplyFaxDevices Enter() " + 512);
 			bool result = false;
-			// The modem dictionary is replaced on every call, but foipDevices is not, so a second
-			// call with the same FOIP port would throw on the duplicate key and land in the
-			// caller's catch.
+			// The devices of an earlier call, whose load failed and is retried, are stopped and
+			// disposed first, so their ports are free and foipDevices is empty again.
+			if (comDevices.Count > 0 || foipDevices.Count > 0) {
+				TerminateService();
+			}
 			comDevices = new Dictionary<string, Object>();
 			foreach (XmlNode node in nodes) {
 				result = true;
