@@ -43,10 +43,7 @@ namespace BlastingFaxService.Tests
             {
                 File.WriteAllText(DataFile, editData(File.ReadAllText(DataFile)));
             }
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             string script = Path.Combine(root, "stubs", "FaxServer", "fax_server.py");
             process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --port {1} --datapath \"{2}\" \"{3}\"", script, Port, DataPath, DataFile))
             {
@@ -121,6 +118,27 @@ namespace BlastingFaxService.Tests
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BlastingFaxService.exe.config"), string.Format(
                 "<configuration><FaxSerivceSettings><LoadSettings><add key=\"ServerPort\" value=\"{0}\" /><add key=\"FaxingLog\" value=\"1\" /></LoadSettings></FaxSerivceSettings></configuration>", Port));
             return new FaxServiceManager();
+        }
+
+        /// <summary>
+        /// The given port on loopback where it is free (any free port for 0), else 0.
+        /// </summary>
+        public static int FreePort(int port = 0)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            try
+            {
+                listener.Start();
+                return ((IPEndPoint)listener.LocalEndpoint).Port;
+            }
+            catch (SocketException)
+            {
+                return 0;
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         public static T Field<T>(object owner, string name)

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using BlastingFaxClient;
 using ComDevices;
 using FaxServiceHost;
@@ -61,7 +59,7 @@ namespace BlastingFaxService.Tests
             MemoryAppender memory = new MemoryAppender();
             Logger serviceLogger = (Logger)LogManager.GetLogger("FaxServiceLog").Logger;
             serviceLogger.AddAppender(memory);
-            int sipPort = FreePort();
+            int sipPort = FaxServer.FreePort();
             using (FaxServer server = new FaxServer(data => data.Replace("\"SipStun\": \"\"", "\"SipStun\": \"stun.local\"").Replace("\"SipPort\": \"5067\"", "\"SipPort\": \"" + sipPort + "\"")))
             {
                 FaxServiceManager manager = server.StartService();
@@ -83,25 +81,7 @@ namespace BlastingFaxService.Tests
                     serviceLogger.RemoveAppender(memory);
                 }
                 // The gateway ends with the service: the port it held is free again.
-                Assert.True(FaxServer.Wait(() => FreePort(sipPort) == sipPort, 5));
-            }
-        }
-
-        private static int FreePort(int port = 0)
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-            try
-            {
-                listener.Start();
-                return ((IPEndPoint)listener.LocalEndpoint).Port;
-            }
-            catch (SocketException)
-            {
-                return 0;
-            }
-            finally
-            {
-                listener.Stop();
+                Assert.True(FaxServer.Wait(() => FaxServer.FreePort(sipPort) == sipPort, 5));
             }
         }
 
