@@ -290,7 +290,7 @@ namespace BlastingFaxService
         }
 
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static Bitmap pmaybe_lsr(Bitmap bitmap)
+        private static Bitmap ConvertToMonochrome(Bitmap bitmap)
         {
             Bitmap tmp = bitmap;
             BitmapData bmTmpData = tmp.LockBits(new Rectangle(0, 0, tmp.Width, tmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, tmp.PixelFormat);
@@ -311,7 +311,7 @@ namespace BlastingFaxService
                     // bitmap.
                     if (c.GetBrightness() > 0.6f)
                     {
-                        SetLsbPixel(x, y, bmMonoData, true);
+                        SetIndexedPixel(x, y, bmMonoData, true);
                     }
                 }
             }
@@ -325,7 +325,7 @@ namespace BlastingFaxService
         }
         
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void SetLsbPixel(int x, int y, BitmapData bmData, bool value)
+        private static void SetIndexedPixel(int x, int y, BitmapData bmData, bool value)
         {
             // In 1bpp data each byte holds 8 pixels, with the leftmost pixel in the most
             // significant bit. For example, x = 10 gives byte 1 of the row and mask 0x20.
@@ -359,7 +359,7 @@ namespace BlastingFaxService
         }
 
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void AddCover2(Document doc, string text)
+        private static void AddWatermark(Document doc, string text)
         {
             // This is a diagonal light-grey text watermark, centered on the page. It is placed in
             // the headers so that it repeats on every page of each section.
@@ -432,11 +432,11 @@ namespace BlastingFaxService
                 r.Replace("%w", SenderWebsite);
                 // One timestamp is taken so that the date and time fields on the page agree with
                 // each other.
-                DateTime dateTime1 = DateTime.Now;
-                r.Replace("%d", dateTime1.ToShortDateString());
-                r.Replace("%D", dateTime1.ToLongDateString());
-                r.Replace("%t", dateTime1.ToShortTimeString().ToString());
-                r.Replace("%T", dateTime1.ToLongTimeString().ToString());
+                DateTime now = DateTime.Now;
+                r.Replace("%d", now.ToShortDateString());
+                r.Replace("%D", now.ToLongDateString());
+                r.Replace("%t", now.ToShortTimeString().ToString());
+                r.Replace("%T", now.ToLongTimeString().ToString());
                 r.Replace("%p", _numpages.ToString());
                 r.Replace("%u", Subject);
                 r.Replace("%o", Comments);
@@ -451,11 +451,11 @@ namespace BlastingFaxService
                 Bitmap tiff = null;
                 //Get and set image codec
                 ImageCodecInfo info = GetEncoderInfo("image/tiff");
-                EncoderParameters jpegParms = new EncoderParameters(2);
+                EncoderParameters encoderParams = new EncoderParameters(2);
                 // The first Save needs MultiFrame so that later SaveAdd calls can append pages to
                 // the same file.
-                jpegParms.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
-                jpegParms.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionCCITT4);
+                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
+                encoderParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionCCITT4);
                 // Only the first page of the cover template is rendered. The else branch, which
                 // adds further frames, is reached only if this loop limit is raised.
                 for (int x = 0; x < 1; x++)
@@ -509,14 +509,14 @@ namespace BlastingFaxService
                     {
                         // The page is reduced to 1 bit per pixel before saving, because CCITT
                         // Group 4 compression in GDI+ only accepts bilevel images.
-                        tiff = pmaybe_lsr(scaledImage);
-                        tiff.Save(outputfile, info, jpegParms);
+                        tiff = ConvertToMonochrome(scaledImage);
+                        tiff.Save(outputfile, info, encoderParams);
                     }
                     else
                     {
-                        scaledImage = pmaybe_lsr(scaledImage);
-                        jpegParms.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-                        tiff.SaveAdd(scaledImage, jpegParms);
+                        scaledImage = ConvertToMonochrome(scaledImage);
+                        encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+                        tiff.SaveAdd(scaledImage, encoderParams);
                     }
                 }
                 wordDoc = null;
@@ -525,8 +525,8 @@ namespace BlastingFaxService
                 {
                     // A multi-frame TIFF stays open until a Flush SaveAdd is made. Without this
                     // step the output file is left incomplete and locked.
-                    jpegParms.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
-                    tiff.SaveAdd(jpegParms);
+                    encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.Flush);
+                    tiff.SaveAdd(encoderParams);
                     tiff.Dispose();
                 }
             }
