@@ -99,11 +99,9 @@ namespace BlastingFaxService
 		/// </summary>
 		public ExistSteps ExitStep {
 			get {
-				ExistSteps tempStep;
 				lock (objLock) {
-					tempStep = _existSteps;
+					return _existSteps;
 				}
-				return tempStep;
 			}
 			set {
 				lock (objLock) {

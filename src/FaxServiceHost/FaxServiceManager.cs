@@ -60,11 +60,9 @@ namespace FaxServiceHost {
         private static bool connected;
 
         public static bool GetConnected() {
-            bool result;
             lock (SyncRoot) {
-                result = connected;
+                return connected;
             }
-            return result;
         }
 
         public static void SetConnected(bool value) {
@@ -270,7 +268,7 @@ namespace FaxServiceHost {
                     // disposed only once it reports RemovedAble, and the loop polls every 200 ms
                     // until all devices report it, so a device that never gets there blocks
                     // shutdown.
-                    if (dev.ExitStep == default(FaxDeviceEx.ExistSteps) || dev.ExitStep == FaxDeviceEx.ExistSteps.Sending) {
+                    if (dev.ExitStep == FaxDeviceEx.ExistSteps.Ready || dev.ExitStep == FaxDeviceEx.ExistSteps.Sending) {
                         dev.ExitStep = FaxDeviceEx.ExistSteps.Stopping;
                         isAllExist = false;
                     } else {
@@ -636,9 +634,9 @@ namespace FaxServiceHost {
                 device.ResetStr = GetNodeValue(node, "reset");
                 device.InitStr = GetNodeValue(node, "init");
                 device.CallerStr = GetNodeValue(node, "caller");
-				device.EnableReceive = (GetNodeValue(node, "receive") == "true") ? true : false;
-				device.EnableSend = (GetNodeValue(node, "send") == "true") ? true : false;
-				device.Scheduled = (GetNodeValue(node, "scheduled") == "true") ? true : false;
+				device.EnableReceive = GetNodeValue(node, "receive") == "true";
+				device.EnableSend = GetNodeValue(node, "send") == "true";
+				device.Scheduled = GetNodeValue(node, "scheduled") == "true";
 				int number = 0;
 				// An invalid or missing time parses to 0 because TryParse sets its out value to 0
 				// on failure.
@@ -692,7 +690,7 @@ namespace FaxServiceHost {
 
 			string logDir = FaxUtilities.AppContext.LogPath;
 			string logPrefix = "FoIPService-";
-			string logFile = Path.Combine(logDir, (logPrefix + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+			string logFile = Path.Combine(logDir, logPrefix + DateTime.Now.ToString("yyyyMMdd") + ".log");
 			if (Log.IsDebugEnabled) {
 				arguments = "--no-h323 -t -o \"" + logFile + "\" ";
 			} else {
@@ -762,7 +760,7 @@ namespace FaxServiceHost {
 				// The route maps modem lines with this id prefix to SIP. The dn! count is the
 				// prefix length, so with id "03" the value is <dn!2>. The trailing quote of this
 				// value comes from the redundancy string.
-				accountArguments = accountArguments + "--route \"modem:" + foipId + ".*=sip:<dn!" + (foipId.Length) + ">@" + domain + ":" + port + ((tcpMode == "1") ? ";transport=tcp" : "");
+				accountArguments = accountArguments + "--route \"modem:" + foipId + ".*=sip:<dn!" + foipId.Length + ">@" + domain + ":" + port + ((tcpMode == "1") ? ";transport=tcp" : "");
 				if (noT38 == "1") {
 					options = ";OPAL-Disable-T38-Mode=true";
 				}
@@ -786,7 +784,7 @@ namespace FaxServiceHost {
 					if (false == string.IsNullOrEmpty(lines)) {
 						lines = lines + ",";
 					}
-					lines = lines + ("npc.foip" + foipId + "." + String.Format("{0:000}", line));
+					lines = lines + "npc.foip" + foipId + "." + String.Format("{0:000}", line);
 				}
 			}
 
