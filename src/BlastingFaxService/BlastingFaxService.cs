@@ -273,8 +273,7 @@ namespace BlastingFaxService
                 }
                 else
                 {
-                    string files = tempfile;
-                    errMessage = Image2Tiff(files, outputfile);
+                    errMessage = Image2Tiff(tempfile, outputfile);
                 }
             }
             else
@@ -292,19 +291,18 @@ namespace BlastingFaxService
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Bitmap ConvertToMonochrome(Bitmap bitmap)
         {
-            Bitmap tmp = bitmap;
-            BitmapData bmTmpData = tmp.LockBits(new Rectangle(0, 0, tmp.Width, tmp.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, tmp.PixelFormat);
-            Bitmap monochroma = new Bitmap(tmp.Width, tmp.Height, PixelFormat.Format1bppIndexed);
+            BitmapData bmSourceData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+            Bitmap monochroma = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format1bppIndexed);
             BitmapData bmMonoData = monochroma.LockBits(new Rectangle(0, 0, monochroma.Width, monochroma.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, PixelFormat.Format1bppIndexed);
             monochroma.SetResolution(bitmap.HorizontalResolution, bitmap.VerticalResolution);
-            for (int y = 0; y < tmp.Height; y++)
+            for (int y = 0; y < bitmap.Height; y++)
             {
-                for (int x = 0; x < tmp.Width; x++)
+                for (int x = 0; x < bitmap.Width; x++)
                 {
-                    int i = y * bmTmpData.Stride + x * 4;
+                    int i = y * bmSourceData.Stride + x * 4;
                     // The source is read as 4 bytes per pixel in BGR order, so this assumes a
                     // 32bpp bitmap. A new Bitmap(w,h) is created as 32bpp ARGB.
-                    var c = System.Drawing.Color.FromArgb(Marshal.ReadByte(bmTmpData.Scan0, i + 2), Marshal.ReadByte(bmTmpData.Scan0, i + 1), Marshal.ReadByte(bmTmpData.Scan0, i));
+                    var c = System.Drawing.Color.FromArgb(Marshal.ReadByte(bmSourceData.Scan0, i + 2), Marshal.ReadByte(bmSourceData.Scan0, i + 1), Marshal.ReadByte(bmSourceData.Scan0, i));
 
                     // Pixels brighter than 0.6 are set to 1. With the default 1bpp palette, a 1
                     // bit is white and a 0 bit is black, so darker pixels stay black on a zeroed
@@ -316,12 +314,11 @@ namespace BlastingFaxService
                 }
             }
             monochroma.UnlockBits(bmMonoData);
-            tmp.UnlockBits(bmTmpData);
+            bitmap.UnlockBits(bmSourceData);
             // The input bitmap is disposed here. Callers must not use the bitmap they passed in
             // afterwards.
-            tmp.Dispose();
-            bitmap = monochroma;
-            return bitmap;
+            bitmap.Dispose();
+            return monochroma;
         }
         
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -435,8 +432,8 @@ namespace BlastingFaxService
                 DateTime now = DateTime.Now;
                 r.Replace("%d", now.ToShortDateString());
                 r.Replace("%D", now.ToLongDateString());
-                r.Replace("%t", now.ToShortTimeString().ToString());
-                r.Replace("%T", now.ToLongTimeString().ToString());
+                r.Replace("%t", now.ToShortTimeString());
+                r.Replace("%T", now.ToLongTimeString());
                 r.Replace("%p", _numpages.ToString());
                 r.Replace("%u", Subject);
                 r.Replace("%o", Comments);
@@ -447,7 +444,6 @@ namespace BlastingFaxService
                 imgOpts.PaperColor = Color.White;
                 // The page is rendered at 200 dpi and then rescaled to fax resolution below.
                 imgOpts.Resolution = 200;
-                var pcount = wordDoc.PageCount; 
                 Bitmap tiff = null;
                 //Get and set image codec
                 ImageCodecInfo info = GetEncoderInfo("image/tiff");

@@ -382,11 +382,6 @@ namespace Aspose.Words
             get { return new Range(this); }
         }
 
-        public int PageCount
-        {
-            get { return Math.Max(1, (Lines().Count + LinesPerPage - 1) / LinesPerPage); }
-        }
-
         /// <summary>
         /// Draws the text lines of the page that PageIndex names on a white letter-size page at the
         /// options' resolution and writes it to the stream as a TIFF image.
