@@ -35,7 +35,6 @@ namespace BlastingFaxService
         private bool _ServiceRunning;
         private System.ComponentModel.IContainer components;
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public BlastingFaxService()
         {
             InitializeComponent();
@@ -46,7 +45,6 @@ namespace BlastingFaxService
             Run(new BlastingFaxService());
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void OnStart(String[] args)
         {
             Log.Debug("BFaxSvc OnStart()");
@@ -64,7 +62,6 @@ namespace BlastingFaxService
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void OnStop()
         {
             Log.Debug("BFaxSvc OnStop()");
@@ -171,7 +168,6 @@ namespace BlastingFaxService
             return LOK;
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void Dispose(bool disposing)
         {
             // The shared application context is cleared before the components are disposed.
@@ -183,7 +179,6 @@ namespace BlastingFaxService
             base.Dispose(disposing);
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
@@ -234,7 +229,6 @@ namespace BlastingFaxService
         /// <param name="coverpagefile">.doc,.docx or .rtf file to be saved</param>
         /// <param name="faxfile">Original fax file placed behind the coverpage, can be null</param>
         /// <param name="outputfile">TIFF file location to save</param>
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public string CoverPage2Tiff(string coverpagefile, string faxfile, string outputfile)
         {
             Log.Debug("Coverpage to fax");
@@ -288,7 +282,6 @@ namespace BlastingFaxService
             return errMessage;
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Bitmap ConvertToMonochrome(Bitmap bitmap)
         {
             BitmapData bmSourceData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
@@ -321,7 +314,6 @@ namespace BlastingFaxService
             return monochroma;
         }
         
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void SetIndexedPixel(int x, int y, BitmapData bmData, bool value)
         {
             // In 1bpp data each byte holds 8 pixels, with the leftmost pixel in the most
@@ -341,7 +333,6 @@ namespace BlastingFaxService
             Marshal.WriteByte(bmData.Scan0, index, p);
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static ImageCodecInfo GetEncoderInfo(String mimeType)
         {
             ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
@@ -355,7 +346,6 @@ namespace BlastingFaxService
             return null;
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void AddWatermark(Document doc, string text)
         {
             // This is a diagonal light-grey text watermark, centered on the page. It is placed in
@@ -383,7 +373,6 @@ namespace BlastingFaxService
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void appendWatermarkHeader(Paragraph watermarkPara, Section sect, HeaderFooterType headerType)
         {
             // A missing header of this type is created. Otherwise the watermark would not appear
@@ -399,7 +388,6 @@ namespace BlastingFaxService
             header.AppendChild(watermarkPara.Clone(true));
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string CoverPage2TiffAsp(string coverpagefile, string outputfile, bool fineResolution = true)
         {
             string errMessage = "";
@@ -534,7 +522,6 @@ namespace BlastingFaxService
             return errMessage;
         }
 
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string Image2Tiff(string files, string outputfile)
         {
             String errMessage = "";
